@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace ModulesSensors
+{
+    /// <summary>
+    /// App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
