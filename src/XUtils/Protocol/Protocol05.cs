@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Globalization;
-using System.Windows.Controls;
 
 namespace XUtils.Protocol
 {
