@@ -114,15 +114,15 @@ namespace XUtils.Protocol
                 }
                 if (values.Length > 0)
                 {
-                    // Formatting uses the current culture, so the decimal separator can be ','
-                    // instead of '.', which the float reader does not accept.
-                    sb.Append(values[0].ToString("F4"));
+                    // Formatting uses the invariant culture, so the decimal separator is always
+                    // '.', which the float reader expects.
+                    sb.Append(values[0].ToString("F4", CultureInfo.InvariantCulture));
                 }
                 if (values.Length > 1)
                 {
                     for (int i = 1; i < values.Length; i++)
                     {
-                        sb.Append(PaketConsts.ITEMS_SEPARATOR).Append(values[i].ToString("F4"));
+                        sb.Append(PaketConsts.ITEMS_SEPARATOR).Append(values[i].ToString("F4", CultureInfo.InvariantCulture));
                     }
                 }
                 itemBefore = true;
@@ -288,10 +288,10 @@ namespace XUtils.Protocol
                 int integ = 0;
                 int decim = 0;
                 int decim_len = 0;
-                bool neg = false;
+                // The sign is taken from the packet, since IntFromString turns "-0" into 0; it is
+                // removed from the integer part here and applied at the end, so "-0.5" keeps it.
+                bool neg = paketIn[paketPos] == '-';
                 paketPos += IntFromString(paketIn, ref integ, paketPos);
-                // The sign is removed here and applied at the end, so "-0.5" keeps its sign even
-                // though the integer part is zero.
                 if (integ < 0)
                 {
                     neg = true;
@@ -354,10 +354,10 @@ namespace XUtils.Protocol
                 // HEX value
                 while (paketIn[paketPos] >= 33 && paketIn[paketPos] <= 126)
                 {
-                    // Escapes here start with a backslash, while PaketOutAddNameString writes '/';
-                    // the loop runs only while characters are printable ASCII, 33 to 126, so a
-                    // space ends the value.
-                    if (paketIn[paketPos] != '\\')
+                    // Escapes start with '/', as PaketOutAddNameString writes them; the loop runs
+                    // only while characters are printable ASCII, 33 to 126, so a space ends the
+                    // value.
+                    if (paketIn[paketPos] != '/')
                     {
                         result.Append(paketIn[paketPos++]);
                         continue;
