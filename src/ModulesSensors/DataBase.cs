@@ -10,7 +10,7 @@ namespace ModulesSensors
         public String Name { get; set; } = String.Empty;
         public byte Address { get; set; } = 0;
         /// <summary>
-        /// Only Count and the ValueStr notifications reach bindings; Name, Address and Status
+        /// Only Count, Status and the ValueStr notifications reach bindings; Name and Address
         /// change without notification.
         /// </summary>
         public ushort Count
@@ -29,7 +29,16 @@ namespace ModulesSensors
         {
             get { return null; }
         }
-        public int Status { get; set; } = 0;
+        public int Status
+        {
+            get { return status; }
+            set
+            {
+                status = value;
+                OnPropertyChanged("Status");
+            }
+        }
+        private int status = 0;
         #region Изменения данных
         public event PropertyChangedEventHandler PropertyChanged;
         public void OnPropertyChanged([CallerMemberName] string propertyName = null)
@@ -58,9 +67,7 @@ namespace ModulesSensors
         public override void Clear()
         {
             base.Clear();
-            // Sets the field directly, so no ValueStr notification is raised and a bound view
-            // keeps the old text.
-            val = false;
+            Value = false;
         }
         public override string ValueStr
         {
@@ -106,9 +113,7 @@ namespace ModulesSensors
             set
             {
                 val1 = value;
-                // Notifies "ValueStr1" to "ValueStr3", which do not exist, so a binding to
-                // ValueStr is not refreshed.
-                OnPropertyChanged("ValueStr1");
+                OnPropertyChanged("ValueStr");
             }
         }
         private int val2 = 0;
@@ -118,7 +123,7 @@ namespace ModulesSensors
             set
             {
                 val2 = value;
-                OnPropertyChanged("ValueStr2");
+                OnPropertyChanged("ValueStr");
             }
         }
         private int val3 = 0;
@@ -128,7 +133,7 @@ namespace ModulesSensors
             set
             {
                 val3 = value;
-                OnPropertyChanged("ValueStr3");
+                OnPropertyChanged("ValueStr");
             }
         }
         public override void Clear()

@@ -88,16 +88,9 @@ namespace ModulesSensors
                                     i3.Count++;
                                     break;
                                 case DataFloat3D f3:
-                                    // Changes '.' to ',' and converts with the current culture, so
-                                    // the result is correct only where ',' is the decimal
-                                    // separator.
-                                    paketItems[2] = paketItems[2].Replace('.', ',');
-                                    paketItems[3] = paketItems[3].Replace('.', ',');
-                                    paketItems[4] = paketItems[4].Replace('.', ',');
-
-                                    f3.Value1 = Convert.ToDouble(paketItems[2]);
-                                    f3.Value2 = Convert.ToDouble(paketItems[3]);
-                                    f3.Value3 = Convert.ToDouble(paketItems[4]);
+                                    f3.Value1 = Convert.ToDouble(paketItems[2], CultureInfo.InvariantCulture);
+                                    f3.Value2 = Convert.ToDouble(paketItems[3], CultureInfo.InvariantCulture);
+                                    f3.Value3 = Convert.ToDouble(paketItems[4], CultureInfo.InvariantCulture);
                                     f3.Status = Convert.ToInt32(paketItems[1]);
                                     f3.Count++;
                                     break;

@@ -204,8 +204,7 @@ namespace ModulesSensors
 
         private void ButtonOnOffClick(object sender, RoutedEventArgs e)
         {
-            
-            
+            communLogEnable = !communLogEnable;
         }
 
         #endregion public
