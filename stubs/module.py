@@ -70,7 +70,7 @@ def main():
         if select.select([master], [], [], timeout)[0]:
             try:
                 buffer += os.read(master, 1024).decode("ascii", "replace")
-            except (BlockingIOError, OSError):
+            except OSError:
                 time.sleep(0.05)
         while "]" in buffer:
             start = buffer.find("[")

@@ -294,7 +294,6 @@ namespace XUtils.Protocol
                 paketPos += IntFromString(paketIn, ref integ, paketPos);
                 if (integ < 0)
                 {
-                    neg = true;
                     integ = -integ;
                 }
                 if (paketIn[paketPos] == PaketConsts.NUMBER_DEC_POINT)
