@@ -250,9 +250,8 @@ namespace ModulesSensors
         {
             get
             {
-                // BitConverter.ToString throws on null, which is this value's initial state and
-                // the value after Clear.
-                return BitConverter.ToString(val);
+                // Empty while there is no value, initially and after Clear.
+                return (val == null ? String.Empty : BitConverter.ToString(val));
             }
         }
     }

@@ -35,6 +35,7 @@ namespace ModulesSensors
         {
             if (!paketReceive.PaketInFromString(packet))
             {
+                CmnMain.Processed();
                 return;
             }
             else

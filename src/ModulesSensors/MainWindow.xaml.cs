@@ -95,7 +95,7 @@ namespace ModulesSensors
         {
             //needs for dot "." in numbers instead of comma ","
             if (System.Diagnostics.Debugger.IsAttached)
-                System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
 
 
             InitializeComponent();
@@ -167,7 +167,7 @@ namespace ModulesSensors
             }
 
             // "ANS" is tested first, so a packet containing both "ANS" and "INF" is handled as
-            // data only; packets with neither are ignored.
+            // data only; packets with neither are ignored, and reception resumes.
             if (packet.Contains("ANS"))
             {
                 dataWork.DataProcess(packet);
@@ -175,6 +175,10 @@ namespace ModulesSensors
             else if (packet.Contains("INF"))
             {
                 dataWork.InfoProcess(packet);
+            }
+            else
+            {
+                CmnMain.Processed();
             }
         }
 

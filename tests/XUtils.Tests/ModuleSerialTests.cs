@@ -42,8 +42,7 @@ namespace XUtils.Tests
 
         public void Dispose()
         {
-            // The receive handler must not be reading while the port closes: C=1 ends any
-            // streaming, and its answer is the last packet.
+            // C=1 ends any streaming before the port closes, and its answer is the last packet.
             if (opened)
             {
                 CmnMain.Processed();
@@ -112,6 +111,13 @@ namespace XUtils.Tests
         public void StopThenStartAgainOnTheSameLink()
         {
             StartAndAskInfo();
+            Assert.True(CmnMain.Stop());
+            StartAndAskInfo();
+
+            // Stopped while a packet waits for Processed and the next one is being read.
+            CmnPaketCmd.PaketOutCmdSend(2, 0);
+            Next("ANS");
+            System.Threading.Thread.Sleep(150);
             Assert.True(CmnMain.Stop());
             StartAndAskInfo();
         }

@@ -24,6 +24,19 @@ namespace XUtils.Tests
             Assert.False(paketIn.PaketInFromString(packet.Replace("456", "457")));
         }
 
+        [Fact]
+        public void PacketWithoutCrcReadsAThreeDigitAddressAndAStringAtTheEnd()
+        {
+            var paketOut = new Protocol05.PaketInOut { CheckCRC = false };
+            paketOut.PaketOutCreateAdrType(123, Protocol05.PaketTypes.EnPaketTypeANS);
+            paketOut.PaketOutAddNameString("T", "a]b");
+
+            var paketIn = new Protocol05.PaketInOut { CheckCRC = false };
+            Assert.True(paketIn.PaketInFromString(paketOut.PaketOutSend()));
+            Assert.Equal(123, paketIn.Address);
+            Assert.Equal("a]b", paketIn.PaketInGetNameString("T"));
+        }
+
         private static string FloatsBytesString()
         {
             var paketOut = new Protocol05.PaketInOut { CheckCRC = true };

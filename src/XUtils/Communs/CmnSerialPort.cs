@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
@@ -68,6 +69,8 @@ namespace XUtils.Communs
         public override bool Start(CmnChannelsBase channel)
         {
             serialPort.BaudRate = 115200;
+            // A packet cut short or left unprocessed by Stop is not joined to the next one.
+            State = EnCmnState.None;
             try { serialPort.PortName = ((CmnChannelsSerPort)channel).Name; }
             catch { return false; }
             // A failure to open is swallowed; the return value from IsOpen reports the result.
@@ -87,34 +90,40 @@ namespace XUtils.Communs
         private void SerialPortOnDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             byte c = 0;
-            while (serialPort.BytesToRead > 0)
+            // Stop may close the port while this loop reads; what is left of the packet is then
+            // dropped.
+            try
             {
-                c = (byte)serialPort.ReadByte();
-                // ждём начала
-                if (State == EnCmnState.None && c == '[')
+                while (serialPort.BytesToRead > 0)
                 {
-                    sb.Clear();
-                    State = EnCmnState.Recv;
-                }
-                // получение
-                if (State == EnCmnState.Recv)
-                {
-                    // Each byte is mapped directly to a char, so only single-byte ASCII text comes
-                    // through unchanged.
-                    sb.Append((char)c);
-                    if (c == ']')
+                    c = (byte)serialPort.ReadByte();
+                    // ждём начала
+                    if (State == EnCmnState.None && c == '[')
                     {
-                        State = EnCmnState.Cptl;
-                        if (CmnMain.OnReceivePacket != null)
-                        {
-                            // The handler runs synchronously on this thread while later bytes wait
-                            // in the port buffer.
-                            CmnMain.OnReceivePacket(sb.ToString());
-                        }
+                        sb.Clear();
+                        State = EnCmnState.Recv;
                     }
-                    continue;
+                    // получение
+                    if (State == EnCmnState.Recv)
+                    {
+                        // Each byte is mapped directly to a char, so only single-byte ASCII text comes
+                        // through unchanged.
+                        sb.Append((char)c);
+                        if (c == ']')
+                        {
+                            State = EnCmnState.Cptl;
+                            if (CmnMain.OnReceivePacket != null)
+                            {
+                                // The handler runs synchronously on this thread while later bytes wait
+                                // in the port buffer.
+                                CmnMain.OnReceivePacket(sb.ToString());
+                            }
+                        }
+                        continue;
+                    }
                 }
             }
+            catch (Exception ex) when (ex is ObjectDisposedException || !serialPort.IsOpen) { }
         }
 
         public override void Processed()

@@ -59,8 +59,7 @@ namespace XUtils.Protocol
             {
                 sb.Clear();
                 sb.Append(PaketConsts.PAKET_START);
-                // The parser reads the address from character positions 1 and 2, so a two-digit
-                // address is assumed on the receiving side.
+                // The parser reads the address from character 1 on, two digits or three.
                 if (address < 255)
                 {
                     // Addresses below 255 are written as at least two decimal digits plus a space;
@@ -236,9 +235,9 @@ namespace XUtils.Protocol
                     if (crcPaket != crcCheck) return Valid;
                 }
 
-                // If the two characters after the bracket are not a number, the address falls back
-                // to 0 and the packet is still accepted.
-                try { Address = byte.Parse(paketIn.Substring(1, 2)); }
+                // The address is two digits, or three from 100 on, as PaketOutCreateAdrType writes
+                // it; if they are not a number, it falls back to 0 and the packet is still accepted.
+                try { Address = byte.Parse(paketIn.Substring(1, char.IsDigit(paketIn[3]) ? 3 : 2)); }
                 catch { Address = 0; }
 
                 Valid = true;
@@ -351,11 +350,11 @@ namespace XUtils.Protocol
                 int pos = paketPos;
                 byte r;
                 // HEX value
-                while (paketIn[paketPos] >= 33 && paketIn[paketPos] <= 126)
+                while (paketIn[paketPos] >= 33 && paketIn[paketPos] <= 126 && paketIn[paketPos] != PaketConsts.PAKET_END)
                 {
                     // Escapes start with '/', as PaketOutAddNameString writes them; the loop runs
-                    // only while characters are printable ASCII, 33 to 126, so a space ends the
-                    // value.
+                    // only while characters are printable ASCII, 33 to 126, so a space or the
+                    // closing bracket ends the value.
                     if (paketIn[paketPos] != '/')
                     {
                         result.Append(paketIn[paketPos++]);
