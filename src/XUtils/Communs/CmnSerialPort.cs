@@ -58,7 +58,7 @@ namespace XUtils.Communs
                 string[] names = SerialPort.GetPortNames();
                 foreach (string name in names)
                 {
-                    list.Add((CmnChannelsBase)new CmnChannelsSerPort { Name = name });
+                    list.Add(new CmnChannelsSerPort { Name = name });
                 }
                 return list;
             }

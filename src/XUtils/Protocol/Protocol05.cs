@@ -339,7 +339,7 @@ namespace XUtils.Protocol
                     r |= (byte)(paketIn[paketPos] >= 'A' ? paketIn[paketPos] - 'A' + 10 : paketIn[paketPos] - '0');
                     paketPos++;
                     result.Add(r);
-                };
+                }
                 return (result.Count > 0 ? result.ToArray() : null);
             }
 
@@ -347,7 +347,6 @@ namespace XUtils.Protocol
             {
                 if (!PaketInGetNamePos(name)) return null;
                 StringBuilder result = new StringBuilder();
-                int pos = paketPos;
                 byte r;
                 // HEX value
                 while (paketIn[paketPos] >= 33 && paketIn[paketPos] <= 126 && paketIn[paketPos] != PaketConsts.PAKET_END)
@@ -431,8 +430,7 @@ namespace XUtils.Protocol
             /// </summary>
             private UInt16 CreateCRC(string paketStr, int posFrom, int posTo)
             {
-                UInt16 crc;
-                crc = 0xFFFF;
+                UInt16 crc = 0xFFFF;
                 for (int i = posFrom; i < posTo; i++)
                 {
                     crc ^= paketStr[i];
