@@ -45,13 +45,13 @@ namespace ModulesSensors
                 // last character is the ']'.
                 string buffer = packet.Remove(0, 8);
                 string buffer_F = buffer.Remove(buffer.Length - 1);
-                string[] Items = buffer_F.Split(' ');
+                string[] Items = buffer_F.Split(Protocol05.PaketConsts.GROUP_SEPARATOR);
 
                 foreach (string item in Items)
                 {
                     // Each item has the form name=status;value[;value;value], so index 0 is the
                     // name, 1 is the status and 2 and later are values.
-                    string[] paketItems = item.Split('=', ';');
+                    string[] paketItems = item.Split(Protocol05.PaketConsts.GROUP_START, Protocol05.PaketConsts.ITEMS_SEPARATOR);
                     foreach (DataBase data1 in data)
                     {
                         if (data1.PaketGroupName == paketItems[0] && data1.Address == Address)
@@ -134,11 +134,11 @@ namespace ModulesSensors
             string buffer = packet.Remove(0, 8);
             string buffer_F = buffer.Remove(buffer.Length - 1);
 
-            string[] Items = buffer_F.Split(' ');
+            string[] Items = buffer_F.Split(Protocol05.PaketConsts.GROUP_SEPARATOR);
             foreach (string Item in Items)
             {
                 NameControl = false;
-                string[] paket_items = Item.Split('=', ';');
+                string[] paket_items = Item.Split(Protocol05.PaketConsts.GROUP_START, Protocol05.PaketConsts.ITEMS_SEPARATOR);
                 foreach (DataBase data1 in data)
                 {
                     if (data1.PaketGroupName == paket_items[0] && data1.Address == Address)

@@ -40,7 +40,7 @@ namespace ModulesSensors
             /// </summary>
             public void PaketRequestINFO()
             {
-                paketSend.PaketOutCreateAdrType(1, "CMD");
+                paketSend.PaketOutCreateAdrType(1, XUtils.Protocol.Protocol05.PaketTypes.EnPaketTypeCMD);
 
                 paketSend.PaketOutAddNameInt("C", new[] { 1 });
 
@@ -52,7 +52,7 @@ namespace ModulesSensors
             
             public void PaketRequestData()
             {
-                paketSend.PaketOutCreateAdrType(1, "CMD");
+                paketSend.PaketOutCreateAdrType(1, XUtils.Protocol.Protocol05.PaketTypes.EnPaketTypeCMD);
 
                 paketSend.PaketOutAddNameInt("C", new[] { 0 });
 
@@ -64,7 +64,7 @@ namespace ModulesSensors
 
             public void PaketRequestStartStop()
             {
-                paketSend.PaketOutCreateAdrType(1, "CMD");
+                paketSend.PaketOutCreateAdrType(1, XUtils.Protocol.Protocol05.PaketTypes.EnPaketTypeCMD);
 
                 paketSend.PaketOutAddNameInt("C", new[] { 2 });
 
@@ -75,7 +75,7 @@ namespace ModulesSensors
 
             public void PaketRequestVisibility(int cisloSensoru)
             {
-                paketSend.PaketOutCreateAdrType(1, "CMD");
+                paketSend.PaketOutCreateAdrType(1, XUtils.Protocol.Protocol05.PaketTypes.EnPaketTypeCMD);
 
                 paketSend.PaketOutAddNameInt("C", new[] { 3 });
                 paketSend.PaketOutAddNameInt("S", new[] { cisloSensoru }); // Index of sensor, which was selected for visibility in the EDC (0 = no visibility on EDC)
@@ -167,7 +167,7 @@ namespace ModulesSensors
 
             // "ANS" is tested first, so a packet containing both "ANS" and "INF" is handled as
             // data only; packets with neither are ignored, and reception resumes.
-            if (packet.Contains("ANS"))
+            if (packet.Contains(XUtils.Protocol.Protocol05.PaketTypes.EnPaketTypeANS))
             {
                 dataWork.DataProcess(packet);
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
+using XUtils.Protocol;
 
 namespace XUtils.Communs
 {
@@ -98,7 +99,7 @@ namespace XUtils.Communs
                 {
                     c = (byte)serialPort.ReadByte();
                     // ждём начала
-                    if (State == EnCmnState.None && c == '[')
+                    if (State == EnCmnState.None && c == Protocol05.PaketConsts.PAKET_START)
                     {
                         sb.Clear();
                         State = EnCmnState.Recv;
@@ -109,7 +110,7 @@ namespace XUtils.Communs
                         // Each byte is mapped directly to a char, so only single-byte ASCII text comes
                         // through unchanged.
                         sb.Append((char)c);
-                        if (c == ']')
+                        if (c == Protocol05.PaketConsts.PAKET_END)
                         {
                             State = EnCmnState.Cptl;
                             if (CmnMain.OnReceivePacket != null)

@@ -41,7 +41,7 @@ namespace XUtils.Protocol
         public class PaketInOut
         {
             #region Члены класса и свойства
-            private char[] communNoChars = { ' ', PaketConsts.ITEMS_SEPARATOR, PaketConsts.PAKET_START, PaketConsts.PAKET_END };
+            private char[] communNoChars = { PaketConsts.GROUP_SEPARATOR, PaketConsts.ITEMS_SEPARATOR, PaketConsts.PAKET_START, PaketConsts.PAKET_END };
             private StringBuilder sb = new StringBuilder();
             protected bool itemBefore = false;
 
@@ -253,7 +253,7 @@ namespace XUtils.Protocol
             {
                 if (!string.IsNullOrWhiteSpace(name))
                 {
-                    paketPos = paketIn.IndexOf(" " + name + PaketConsts.GROUP_START);
+                    paketPos = paketIn.IndexOf(PaketConsts.GROUP_SEPARATOR + name + PaketConsts.GROUP_START);
                     if (paketPos < 0) return false;
                     // Moves past the leading space and the name; the next increment moves past
                     // '='.
